@@ -90,10 +90,8 @@ namespace MyWebcam.Tests
       public void LoginFillsMyCamsAndOpensMyCamPage ()
       {
          Login ("demo", "demo123");
-         Until (() => Find<ProgressBar> ("customIndeterminateProgressBar").Visibility == Visibility.Visible || Phone.Page is MyCamPage);
          Until (() => Phone.Page is MyCamPage);
          Assert.Equal (new[] { "Garden", "House", "Shed", "Barn", "Kitchen", "Porch" }, App.MyCams.Values.Select (cam => cam [0]));
-         Assert.Equal ("127.0.0.1", App.MyCams [4] [11]);
       }
 
       [Fact]

@@ -27,8 +27,6 @@ using Microsoft.Phone.Controls;
 namespace System.Windows {
    public enum Visibility { Visible, Collapsed }
 
-   public enum MessageBoxResult { OK }
-
    public struct Point {
       public Point (double x, double y) { X = x; Y = y; }
       public double X { get; set; }
@@ -40,9 +38,8 @@ namespace System.Windows {
    public delegate void RoutedEventHandler (object sender, RoutedEventArgs e);
 
    public static class MessageBox {
-      public static MessageBoxResult Show (string messageBoxText) {
+      public static void Show (string messageBoxText) {
          Console.WriteLine (messageBoxText);
-         return MessageBoxResult.OK;
       }
    }
 

@@ -116,7 +116,7 @@ public class WebcamService
       } else if (path == "/live_mob2.php") {
          answer = CamList (cams.Where (c => c [4] == "1"), caller);
       } else if (path == "/image.php" || path == "/snapshot.jpg") {
-         // The relay's image, or the broadcaster's when asked at its own address; a cam makes five a second
+         // The relay's image, or the broadcaster's when asked at its own address; five images a second
          Thread.Sleep (200);
          if (path == "/snapshot.jpg" && cam [12] == "0") {
             status = 502;
@@ -138,6 +138,7 @@ public class WebcamService
             answer = string.Join (";", uri.Host, uri.Port, cam [0], date, string.Join ("|", files));
          }
       } else if (path.StartsWith ("/archive/")) {
+         Thread.Sleep (200);
          return File.ReadAllBytes (Path.Combine (data, path.Substring (1)));
       } else if (path == "/camnames.php") {
          answer = cam [13].Replace (',', ';');
