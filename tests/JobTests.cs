@@ -20,8 +20,8 @@ namespace MyWebcam.Tests
    public class JobTests
    {
       private static readonly StringWriter output = new StringWriter ();
-      private static readonly WebcamService service = new WebcamService (Path.Combine (AppContext.BaseDirectory, "data"));
       private static readonly string data = Path.Combine (AppContext.BaseDirectory, "data");
+      private static readonly WebcamService service = new WebcamService (data);
 
       static JobTests ()
       {

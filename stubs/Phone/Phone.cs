@@ -130,7 +130,8 @@ namespace System.Windows {
       // "/Assembly;component/Path" or "/Path" names a resource embedded in the app's assembly.
       public static StreamResourceInfo GetResourceStream (Uri uriResource) {
          string name = uriResource.OriginalString;
-         name = name.Substring (name.IndexOf (";component") < 0 ? 1 : name.IndexOf (";component") + 11);
+         int component = name.IndexOf (";component/");
+         name = name.Substring (component < 0 ? 1 : component + 11);
          Stream stream = Current.GetType ().Assembly.GetManifestResourceStream (name);
          return stream == null ? null : new StreamResourceInfo () { Stream = stream };
       }
@@ -297,6 +298,9 @@ namespace System.Windows.Controls {
       public IEnumerable ItemsSource {
          get { return itemsSource; }
          set {
+            if (itemsSource is INotifyCollectionChanged) {
+               ((INotifyCollectionChanged) itemsSource).CollectionChanged -= Generate;
+            }
             itemsSource = value;
             if (value is INotifyCollectionChanged) {
                ((INotifyCollectionChanged) value).CollectionChanged += Generate;

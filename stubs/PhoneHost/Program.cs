@@ -49,10 +49,11 @@ public static class Phone
          string text = words.Length > 2 ? words [2] : "";
          switch (words [0]) {
          case "type":
-            if (Find (words [1]) is PasswordBox) {
-               ((PasswordBox) Find (words [1])).Password = text;
+            object box = Find (words [1]);
+            if (box is PasswordBox) {
+               ((PasswordBox) box).Password = text;
             } else {
-               ((TextBox) Find (words [1])).Text = text;
+               ((TextBox) box).Text = text;
             }
             break;
          case "tap":
