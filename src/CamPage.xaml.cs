@@ -312,8 +312,9 @@ namespace MyWebcam
       private void OnSnapshotWebClientOpenReadCompleted (object sender, OpenReadCompletedEventArgs args)
       {
          if (!args.Cancelled && args.Error == null) {
-            MediaLibrary library = new MediaLibrary ();
-            library.SavePicture ("Snapshot.jpg", args.Result);
+            using (MediaLibrary library = new MediaLibrary ()) {
+               library.SavePicture ("Snapshot.jpg", args.Result);
+            }
 
             // Let the user know it worked
             MessageBox.Show ("Successfully saved the snapshot.");
@@ -339,7 +340,7 @@ namespace MyWebcam
                }
             } catch (Exception) {
             }
-         } else {
+         } else if (!args.Cancelled) {
             directfailed = true;
          }
 
@@ -525,6 +526,7 @@ namespace MyWebcam
                }
             }
 
+            archiveIndex = 0;
             butSnap.IsEnabled = true;
          }
       }

@@ -132,7 +132,7 @@ namespace MyWebcam
 
 				sr.Close();
 
-				if (strResult.StartsWith("<error>"))
+				if (strResult.StartsWith("<error>") || strResult.Equals("NOT_REGISTERED"))
 				{
 					if (strResult.Equals("<error>no cameras</error>"))
 					{

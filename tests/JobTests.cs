@@ -101,7 +101,8 @@ namespace MyWebcam.Tests
             { "demo", "", "Login has missing fields." },
             { "demo", "wrong", "The username and/or password was not found." },
             { "empty", "empty123", "There are no cameras setup for this account." },
-            { "away", "away123", "Your camera(s) are currently offline." } };
+            { "away", "away123", "Your camera(s) are currently offline." },
+            { "new", "new123", "Your account is not registered." } };
          for (int i = 0; i < cases.GetLength (0); i++) {
             Login (cases [i, 0], cases [i, 1]);
             Said (cases [i, 2]);
@@ -247,7 +248,6 @@ namespace MyWebcam.Tests
 
          Phone.Do ("tap butSnap");
          Shows ("archive/2/20261212/0900.png");
-         Shows ("archive/2/20261212/1000.png");
          Phone.Do ("tap butCams");
          Thread.Sleep (300);
          int served = Served ("/archive/2/");
@@ -258,6 +258,8 @@ namespace MyWebcam.Tests
          Shows ("images/2-0.png");
          ShowsResource ("butSnap", "snap.png");
          ShowsResource ("butCams", "multicam.png");
+         Phone.Do ("tap butArchive");
+         Shows ("archive/2/20261212/0800.png");
          Phone.Do ("back");
 
          OpenCam ("Porch");

@@ -564,7 +564,7 @@ namespace Microsoft.Phone.Controls {
 }
 
 namespace Microsoft.Xna.Framework.Media {
-   public class MediaLibrary {
+   public class MediaLibrary : IDisposable {
       // Writes the picture as a file into phone/Pictures.
       public void SavePicture (string name, Stream source) {
          string folder = Path.Combine (AppContext.BaseDirectory, "phone", "Pictures");
@@ -572,6 +572,9 @@ namespace Microsoft.Xna.Framework.Media {
          using (FileStream file = File.Create (Path.Combine (folder, name))) {
             source.CopyTo (file);
          }
+      }
+
+      public void Dispose () {
       }
    }
 }

@@ -104,6 +104,9 @@ public class WebcamService
          List<string[]> own = cams.Where (c => c [1] == user).ToList ();
          if (user == "" || pass == "") {
             answer = "<error>missing fields</error>";
+         } else if (File.ReadAllLines (Path.Combine (data, "accounts.txt")).Contains (user + ";" + pass + ";unregistered")) {
+            // An account that has not yet been made in the broadcaster
+            answer = "NOT_REGISTERED";
          } else if (!File.ReadAllLines (Path.Combine (data, "accounts.txt")).Contains (user + ";" + pass)) {
             answer = "<error>user not found</error>";
          } else if (own.Count == 0) {
