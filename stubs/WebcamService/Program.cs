@@ -102,12 +102,13 @@ public class WebcamService
       if (path == "/login_mob2.php") {
          string user = query ["user"] ?? "", pass = query ["pass"] ?? "";
          List<string[]> own = cams.Where (c => c [1] == user).ToList ();
+         string[] accounts = File.ReadAllLines (Path.Combine (data, "accounts.txt"));
          if (user == "" || pass == "") {
             answer = "<error>missing fields</error>";
-         } else if (File.ReadAllLines (Path.Combine (data, "accounts.txt")).Contains (user + ";" + pass + ";unregistered")) {
+         } else if (accounts.Contains (user + ";" + pass + ";unregistered")) {
             // An account that has not yet been made in the broadcaster
             answer = "NOT_REGISTERED";
-         } else if (!File.ReadAllLines (Path.Combine (data, "accounts.txt")).Contains (user + ";" + pass)) {
+         } else if (!accounts.Contains (user + ";" + pass)) {
             answer = "<error>user not found</error>";
          } else if (own.Count == 0) {
             answer = "<error>no cameras</error>";
