@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Data;
-using System.Windows.Media;
 
 namespace MyWebcam.Data
 {
@@ -14,9 +13,9 @@ namespace MyWebcam.Data
 
          if (group != null) {
             if (group.Count == 0) {
-               returnBrush = (SolidColorBrush) Application.Current.Resources["PhoneChromeBrush"];
+               returnBrush = Application.Current.Resources["PhoneChromeBrush"];
             } else {
-               returnBrush = (SolidColorBrush) Application.Current.Resources["PhoneAccentBrush"];
+               returnBrush = Application.Current.Resources["PhoneAccentBrush"];
             }
          }
 
