@@ -80,11 +80,9 @@ namespace MyWebcam
 
 			if (viewModel != null)
 			{
-				var x = LiveList.GetItemsWithContainers(true, true).OfType<ContentPresenter>();
-				var y = x.Where(i => (i.Content == LiveList.SelectedItem));
-				var z = y.FirstOrDefault();
+				var container = LiveList.GetItemsWithContainers(true, true).OfType<ContentPresenter>().FirstOrDefault(i => (i.Content == LiveList.SelectedItem));
 				
-				txt = FindFirstElementInVisualTree<TextBlock>(z);
+				txt = FindFirstElementInVisualTree<TextBlock>(container);
 				txt.Foreground = new SolidColorBrush(Constants.FromName(Constants.ColorNames.SkyBlue));
 
 				App.SelectedCamera = viewModel.CamData;
