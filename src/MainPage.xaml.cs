@@ -156,7 +156,7 @@ namespace MyWebcam
 				}
 				else
 				{
-					Dictionary<int, string[]> indexedDicionary = new Dictionary<int, string[]>();
+					Dictionary<int, string[]> indexedDictionary = new Dictionary<int, string[]>();
 					char[] sep = { '|' };
 					char[] sep2 = { ';' };
 
@@ -166,12 +166,12 @@ namespace MyWebcam
 					foreach (string s in res)
 					{
 						string[] ss = s.Split(sep2, StringSplitOptions.RemoveEmptyEntries);
-						indexedDicionary.Add(counter, ss);
+						indexedDictionary.Add(counter, ss);
 
 						counter++;
 					}
 
-					App.MyCams = indexedDicionary;
+					App.MyCams = indexedDictionary;
 					
 					NavigationService.Navigate(new Uri("/MyCamPage.xaml", UriKind.Relative));
 				}
